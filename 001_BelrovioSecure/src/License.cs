@@ -235,9 +235,9 @@ namespace Belrovio.Secure
         private static string GetDiskId()
         {
             string diskId = null;
-            string root = Environment.GetFolderPath(Environment.SpecialFolder.System).Substring(0, 2);
             try
             {
+                string root = Environment.GetFolderPath(Environment.SpecialFolder.System).Substring(0, 2);
                 using (ManagementObject disk = new ManagementObject(@"Win32_LogicalDisk.DeviceId='" + root + "'"))
                 {
                     disk.Get();

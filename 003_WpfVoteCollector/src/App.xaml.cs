@@ -13,9 +13,9 @@ namespace WpfVoteCollector
         {
             // Set in the constructor so the culture applies before the main window loads; values
             // shorter than two characters keep the system culture.
-            if (Properties.Settings.Default.Culture.Length >= 2)
+            if (WpfVoteCollector.Properties.Settings.Default.Culture.Length >= 2)
             {
-                Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(Properties.Settings.Default.Culture);
+                Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(WpfVoteCollector.Properties.Settings.Default.Culture);
             }
         }
 

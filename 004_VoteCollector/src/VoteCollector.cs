@@ -15,6 +15,7 @@ using System.Diagnostics;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using log4net;
+using WpfVoteCollector;
 
 using VoteCollector.Voting;
 using VoteCollector.Devices;

@@ -5,7 +5,7 @@ namespace VoteCollector.Devices
     using System.Linq;
 
     using log4net;
-    using VoteCollector.Voting;
+    using Voting;
 
     /// <summary>
     /// Represents a class for the EvdaRio Engage registration and voting device.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Diagnostics;
 using System.Threading;
 using ReplyInteract;
+using Vote = ReplyInteract.Vote;
 using VoteCollector.Voting;
 #endregion Auto-generated using statements and namespace declaration
 namespace VoteCollector.Devices
@@ -75,6 +76,41 @@ namespace VoteCollector.Devices
 		#endregion Event handlers
 
 		#region Public interface
+		/// <summary>
+		/// Creates the Interact driver, disconnected, with its connection and keypad management.
+		/// </summary>
+		/// <param name="language">Two-letter language of the keypads</param>
+		/// <param name="submitKey">Votes are sent with the submit key</param>
+		/// <param name="power">Power level of the bases, -1 keeps each base's level</param>
+		/// <param name="twoAbstains">Abstains mapped to 2 & 3</param>
+		/// <param name="legacyKeypads">Keypad type 1 (old)</param>
+		public Interact(string language, bool submitKey, int power, bool twoAbstains, bool legacyKeypads)
+		{
+			Name = "EvdaRio Interact";
+			IsConnected = IsVoting = false;
+			Language = language;
+			keyLanguage = language == "de" ? 1 : 0;
+			this.submitKey = submitKey;
+			this.power = power;
+			this.twoAbstains = twoAbstains;
+			this.legacyKeypads = legacyKeypads;
+			BaseLimit = 16;
+			KeypadLimit = 999;
+
+			bases = new Dictionary<int, BaseConfiguration>();
+			baseOnLineEvent = new AutoResetEvent(false);
+			baseConfigEvent = new AutoResetEvent(false);
+			baseConnection = new BaseConnection();
+			baseConnection.BaseOnLine += baseConnection_BaseOnLine;
+			baseManager = new BaseManage();
+			baseManager.BaseConnection = baseConnection;
+			baseManager.BaseModelInfo += baseManager_BaseModelInfo;
+			baseManager.BaseModelInfoEx += baseManager_BaseModelInfoEx;
+			baseManager.BaseConfig += baseManager_BaseConfig;
+			baseManager.KeyLanguage += baseManager_KeyLanguage;
+			baseManager.BasicFeature += baseManager_BasicFeature;
+		}
+
 		/// <summary>
 		/// Automatically connects with the first Interact base, or connect 
 		/// to Interact db base station IP addresses separated by a comma and any spaces.
@@ -198,6 +234,88 @@ namespace VoteCollector.Devices
 			thread.Start(keypadRange);
 			ReadyToVote = false;
 			return true;
+		}
+
+
+		/// <summary>
+		/// Starts the voting application of the prepared type.
+		/// </summary>
+		/// <param name="revisable">Keypads may revise their vote</param>
+		/// <returns>Voting state</returns>
+		public override bool? StartVoting(bool revisable)
+		{
+			if (IsConnected == true && ReadyToVote && IsVoting == false)
+			{
+				// Key handlers read both, so they are set before the application starts.
+				message = new Message();
+				message.BaseConnection = baseConnection;
+				stopWatch = Stopwatch.StartNew();
+				switch (appType)
+				{
+					case VotingAppType.YesNoAbstain:
+					case VotingAppType.SpeakerList:
+						if (legacyKeypads)
+						{
+							Vote vote = new Vote();
+							vote.BaseConnection = baseConnection;
+							vote.KeyStatus += Vote_KeyStatus;
+							vote.Start(options, revisable);
+							application = vote;
+						}
+						else
+						{
+							TrueFalse trueFalse = new TrueFalse();
+							trueFalse.BaseConnection = baseConnection;
+							trueFalse.KeyStatus += TrueFalse_KeyStatus;
+							trueFalse.Start(options, revisable);
+							application = trueFalse;
+						}
+						break;
+					case VotingAppType.SingleDigit:
+						Choices choices = new Choices();
+						choices.BaseConnection = baseConnection;
+						choices.KeyStatus += Choices_KeyStatus;
+						choices.Start(options, revisable);
+						application = choices;
+						break;
+					case VotingAppType.MultiDigit:
+						Number number = new Number();
+						number.BaseConnection = baseConnection;
+						number.KeyStatus += Number_KeyStatus;
+						number.Start(options, revisable);
+						application = number;
+						break;
+					case VotingAppType.NumericElection:
+					case VotingAppType.NamedElection:
+						Election election = new Election();
+						election.BaseConnection = baseConnection;
+						if (appType == VotingAppType.NumericElection)
+						{
+							numericBallots = new Dictionary<int, Dictionary<int, int>>();
+							election.KeyStatus += NumericElection_KeyStatus;
+						}
+						else
+						{
+							namedBallots = new Dictionary<int, SortedSet<int>>();
+							election.KeyStatus += NamedElection_KeyStatus;
+						}
+						election.Start(options, data, revisable);
+						application = election;
+						break;
+					case VotingAppType.CandidateList:
+						Election download = new Election();
+						download.BaseConnection = baseConnection;
+						download.DataDownload += Election_DataDownload;
+						download.StartDownload(data);
+						application = download;
+						break;
+					default:
+						// No application here for this type (Ping).
+						return IsVoting;
+				}
+				IsVoting = true;
+			}
+			return IsVoting;
 		}
 
 

@@ -4,7 +4,7 @@ namespace VoteCollector.Voting
     using System.Collections.Generic;
     using System.Text;
 
-    using VoteCollector.Devices;
+    using Devices;
     using RestSharp;
 
     /// <summary>

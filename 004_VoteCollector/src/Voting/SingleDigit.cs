@@ -5,8 +5,7 @@ namespace VoteCollector.Voting
     using System.Linq;
     using System.Text;
 
-    using VoteCollector.Api;
-    using VoteCollector.Devices;
+    using Devices;
     using RestSharp;
     using Newtonsoft.Json;
 
@@ -86,7 +85,7 @@ namespace VoteCollector.Voting
                 Device.SendMessage(null, voterID);
                 return false;
             }
-            else if (!Int32.TryParse(value, out int number))
+            if (!Int32.TryParse(value, out int number))
             {
                 Device.SendMessage(null, voterID);
                 return false;
