@@ -34,6 +34,7 @@ namespace CookComputing.XmlRpc
     }
 
     /// <summary>An XML-RPC fault; Message is the fault string.</summary>
+    [Serializable]
     public class XmlRpcFaultException : Exception
     {
         public XmlRpcFaultException(int faultCode, string faultString) : base(faultString) { FaultCode = faultCode; }
