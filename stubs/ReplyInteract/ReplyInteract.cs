@@ -150,7 +150,11 @@ namespace ReplyInteract
             }
             catch (Exception) { }
             bool lost;
-            lock (bases) lost = bases.Remove(baseID);
+            lock (bases)
+            {
+                Base current;
+                lost = bases.TryGetValue(baseID, out current) && current == item && bases.Remove(baseID);
+            }
             if (lost && BaseOnLine != null) BaseOnLine(baseID, 0);
         }
     }

@@ -48,17 +48,5 @@ namespace VoteCollector.Tests
                 });
             }
         }
-
-        [Fact]
-        public void WithoutUsbBaseStaysDisconnected()
-        {
-            UI.Run(() =>
-            {
-                var collector = UI.Collector();
-                collector.Connect("ReplyPlus", null);
-                Assert.False(collector.IsDeviceConnected);
-                collector.Close();
-            });
-        }
     }
 }

@@ -228,11 +228,11 @@ namespace VoteCollector.Devices
 			this.data = data;
 			application = null;
 
+			ReadyToVote = false;
 			Thread thread = new Thread(new ParameterizedThreadStart(Preparing));
 			// Base configuration waits on hardware replies, so it runs on its own thread;
 			// ReadyToVote turns true only when every range is set.
 			thread.Start(keypadRange);
-			ReadyToVote = false;
 			return true;
 		}
 
