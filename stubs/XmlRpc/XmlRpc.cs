@@ -153,8 +153,7 @@ namespace CookComputing.XmlRpc
         {
             foreach (var type in GetType().GetInterfaces())
             {
-                var method = type.GetMethods().FirstOrDefault(m =>
-                    m.GetCustomAttribute<XmlRpcMethodAttribute>() != null && m.GetCustomAttribute<XmlRpcMethodAttribute>().Method == name);
+                var method = type.GetMethods().FirstOrDefault(m => m.GetCustomAttribute<XmlRpcMethodAttribute>()?.Method == name);
                 if (method != null)
                 {
                     var map = GetType().GetInterfaceMap(type);
