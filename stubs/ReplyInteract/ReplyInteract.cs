@@ -29,6 +29,7 @@ namespace ReplyInteract
         }
 
         private readonly Dictionary<int, Base> bases = new Dictionary<int, Base>();
+        private readonly object keyPressLock = new object();
 
         public string BaseIP { get; set; }
         public int DeviceEncoding { get; set; }
@@ -145,7 +146,8 @@ namespace ReplyInteract
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
-                    if (line.Length > 0 && KeyPressed != null) KeyPressed(baseID, line.Split('|'));
+                    if (line.Length > 0 && KeyPressed != null)
+                        lock (keyPressLock) KeyPressed(baseID, line.Split('|'));
                 }
             }
             catch (Exception) { }

@@ -68,6 +68,7 @@ namespace VoteCollector.Tests
         [Theory]
         [InlineData("YesNoAbstain")]
         [InlineData("SingleDigit-4")]
+        [InlineData("SingleDigit-10")]
         [InlineData("MultiDigit-3")]
         [InlineData("NumericElection-3:5")]
         [InlineData("Ping")]
@@ -92,7 +93,8 @@ namespace VoteCollector.Tests
                         Assert.Equal("{ Y:" + result[0] + ", N:" + result[1] + ", A:" + result[2] + " }", collector.VoteResult);
                         break;
                     case "SingleDigit-4":
-                        Assert.Equal(4, result.Length);
+                    case "SingleDigit-10":
+                        Assert.Equal(int.Parse(mode.Substring(12)), result.Length);
                         Assert.Equal(6, result.Sum());
                         break;
                     case "NumericElection-3:5":

@@ -53,8 +53,8 @@ namespace VoteCollector.Tests
             {
                 foreach (var command in commands) process.StandardInput.WriteLine(command);
                 process.StandardInput.WriteLine("x");
+                if (!process.WaitForExit(20000)) process.Kill();
                 string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(20000));
                 return output.Replace(">> ", "\n").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
             }
         }

@@ -26,6 +26,7 @@ namespace VoteCollector.Tests
             Assert.False(app.Prepare(new[] { 1, 5, 1001, 1005 }, true));
             Assert.Equal(0, app.VotersCount);
             Assert.False(app.Prepare(new[] { 1, 5, 7 }, true));
+            Assert.Equal(0, app.VotersCount);
             Assert.False(app.Prepare(new[] { 1000, 1005 }, true));
             Assert.False(app.Prepare(1, 1005));
             Assert.False(app.Prepare(5, 1));

@@ -168,7 +168,8 @@ namespace VoteCollector.Devices
 				votes = random.Next(1, 4).ToString();
 				break;
 			case VotingAppType.SingleDigit:
-				votes = random.Next(1, options+1).ToString();
+				// With 10 options the tenth answer is sent as 0.
+				votes = (random.Next(1, options+1) % 10).ToString();
 				break;
 			case VotingAppType.MultiDigit:
 				// The exponent is capped at 9 so that 10^n still fits in an int. Nine digits give

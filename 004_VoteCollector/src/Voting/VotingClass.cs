@@ -73,7 +73,10 @@ namespace VoteCollector.Voting
         return true;
 
       if (voters.Length % 2 == 1)
+      {
+        authorizedVoters = new SortedSet<int>();
         return false;
+      }
 
       for (int i = 0; i < voters.Length; )
       {
