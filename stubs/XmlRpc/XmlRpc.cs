@@ -6,6 +6,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
@@ -77,16 +78,23 @@ namespace CookComputing.XmlRpc
                 var name = method.GetCustomAttribute<XmlRpcMethodAttribute>().Method;
                 var request = new XElement("methodCall", new XElement("methodName", name),
                     new XElement("params", args.Select(a => new XElement("param", XmlRpcValue.Write(a)))));
-                var web = WebRequest.Create(url);
-                web.Method = "POST";
-                web.ContentType = "text/xml";
+                var uri = new Uri(url);
                 byte[] body = Encoding.UTF8.GetBytes(request.ToString(SaveOptions.DisableFormatting));
-                using (var stream = web.GetRequestStream())
+                byte[] head = Encoding.ASCII.GetBytes("POST " + uri.PathAndQuery + " HTTP/1.0\r\nHost: " + uri.Authority +
+                    "\r\nContent-Type: text/xml\r\nContent-Length: " + body.Length + "\r\n\r\n");
+                var received = new MemoryStream();
+                using (var client = new TcpClient(uri.Host, uri.Port))
+                using (var stream = client.GetStream())
+                {
+                    stream.Write(head, 0, head.Length);
                     stream.Write(body, 0, body.Length);
-                XElement response;
-                using (var reply = web.GetResponse())
-                using (var stream = reply.GetResponseStream())
-                    response = XElement.Load(stream);
+                    stream.CopyTo(received);
+                }
+                string reply = Encoding.UTF8.GetString(received.ToArray());
+                string status = reply.Split('\r', '\n')[0];
+                if (status.Split(' ').ElementAtOrDefault(1) != "200")
+                    throw new WebException(status);
+                var response = XElement.Parse(reply.Substring(reply.IndexOf("\r\n\r\n") + 4));
                 var fault = response.Element("fault");
                 if (fault != null)
                 {
