@@ -68,8 +68,8 @@ supported 'mode' entries:
             {
                 System.Console.Write(">> ");
                 // Splitting with RemoveEmptyEntries makes repeated spaces harmless, and a blank
-                // line produces no tokens.
-                var tokenizer = System.Console.ReadLine().Split(
+                // line produces no tokens. The end of input ends the program like "exit".
+                var tokenizer = (System.Console.ReadLine() ?? "exit").Split(
                     new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
                 // An empty or whitespace-only line just shows the prompt again.
                 if (tokenizer.Length == 0)
@@ -210,8 +210,8 @@ supported 'mode' entries:
 
                         case "stop":
                         case "stopvoting":
-                            proxy.StopVoting();
-                            System.Console.WriteLine(string.Join(",", proxy.StopVoting().Select(s => s.ToString())));
+                            int[] result = proxy.StopVoting();
+                            System.Console.WriteLine(string.Join(",", result.Select(s => s.ToString())));
                             break;
 
                         case "sendmessage":

@@ -321,6 +321,7 @@ namespace VoteCollector
 			if (result.GetValueOrDefault() && result != null)
 				return votingDevice.Name;
 
+			votingDevice.Close();
 			votingDevice = new Engage(rf419Proxy, Language, SubmitKey, Messaging, Backlight);
 			votingDevice.ConnectionStatusChanged += new EventHandler<ActiveEventArgs>(votingDevice_ConnectionStatusChanged);
 			result = votingDevice.Connect(null);

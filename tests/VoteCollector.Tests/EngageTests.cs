@@ -66,6 +66,9 @@ namespace VoteCollector.Tests
                 {
                     var proxy = new RF419Proxy();
                     var engage = new Engage(proxy, "en", false, false, false);
+                    // A base ID or a record before any base is connected is ignored.
+                    Post(proxy, 1, new byte[] { 10, 0, 0, 0, 0 }, "X12");
+                    Post(proxy, 1, new byte[] { 2, 1, 0x81, 0, 1 }, "00012CABCDEF59:");
                     Assert.True(engage.Connect(null));
                     KeypadDataReceivedEventArgs received = null;
                     engage.KeypadDataReceived += (s, e) => received = e;

@@ -68,6 +68,8 @@ namespace VoteCollector.Tests
         private TcpClient current;
         public readonly BlockingCollection<string> Received = new BlockingCollection<string>();
         public int Connections;
+        /// <summary>Milliseconds that the first line to the second connection waits, as a base that is slow to answer once found.</summary>
+        public int SecondHelloDelay;
 
         public FakeBase(string hello)
         {
@@ -105,6 +107,7 @@ namespace VoteCollector.Tests
                     var client = listener.AcceptTcpClient();
                     var stream = client.GetStream();
                     var w = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
+                    if (Connections == 1) Thread.Sleep(SecondHelloDelay);
                     w.WriteLine(hello);
                     current = client;
                     writer = w;

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
+using VoteCollector.Devices;
 using Xunit;
 
 namespace VoteCollector.Tests
@@ -68,7 +71,7 @@ namespace VoteCollector.Tests
         [Fact]
         public void SpeakerListPostsEachRequestAndShowsTheReply()
         {
-            using (var server = new FakeHttp { Answer = body => "{\"data\":\"You are next\"}" })
+            using (var server = new FakeHttp { Answer = body => body.Contains("value=2") ? "Come forward" : "{\"data\":\"You are next\"}" })
             using (var station = new FakeBase("IA79|7"))
             {
                 UI.Run(() =>
@@ -77,12 +80,35 @@ namespace VoteCollector.Tests
                     Start(collector, "SpeakerList-" + server.Url, 4);
                     station.Send("4|1");
                     Assert.NotNull(station.WaitFor("MSG 4 You are next"));
+                    // A reply in plain text is shown as it is.
+                    station.Send("5|2");
+                    Assert.NotNull(station.WaitFor("MSG 5 Come forward"));
                     collector.StopVoting();
                     collector.Close();
                 });
-                var request = server.Requests.Single();
+                var request = server.Requests.First();
                 Assert.Equal("/4/", request.Item1);
                 Assert.Contains("value=1", request.Item2.Split('&'));
+            }
+        }
+
+        [Fact]
+        public void DisconnectWhileConfiguringCancelsTheConnectAndAReconnectWorks()
+        {
+            using (var station = new FakeBase("IA80|5") { SecondHelloDelay = 1500 })
+            {
+                var interact = new Interact("en", false, -1, false, false);
+                var states = new List<bool?>();
+                interact.ConnectionStatusChanged += (s, e) => states.Add(e.IsActive);
+                interact.Connect(station.Address);
+                // The search has found the base; the connection that configures it waits for the base.
+                Thread.Sleep(500);
+                Assert.False(interact.Disconnect());
+                Assert.DoesNotContain(true, states);
+
+                interact.Connect(station.Address);
+                Assert.True(SpinWait.SpinUntil(() => interact.IsConnected == true, 10000));
+                interact.Close();
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using VoteCollector.Devices;
 using Xunit;
 
 namespace VoteCollector.Tests
@@ -45,6 +46,23 @@ namespace VoteCollector.Tests
                     station.Close();
                     Assert.True(UI.PumpUntil(() => lost));
                     collector.Close();
+                });
+            }
+        }
+
+        [Fact]
+        public void EachOfTwoBasesAuthenticatesByItsSerial()
+        {
+            using (var first = new FakeBase("RP1|1"))
+            using (var second = new FakeBase("RP2|2"))
+            {
+                UI.Run(() =>
+                {
+                    var replyPlus = new ReplyPlus(-1, 8, false, false, false);
+                    Assert.True(replyPlus.Connect(first.Address + "," + second.Address));
+                    Assert.True(replyPlus.Authenticate("RP2"));
+                    Assert.False(replyPlus.Authenticate("RP3"));
+                    replyPlus.Close();
                 });
             }
         }

@@ -74,7 +74,6 @@ namespace VoteCollector.Tests
                     "voteCollector.sendMessage(hello, [5,6,7,8])",
                     "voteCollector.connect(ReplyPlus, 127.0.0.1:2101)",
                     "voteCollector.stopVoting()",
-                    "voteCollector.stopVoting()",
                     "voteCollector.getLicenseInfo()",
                     "voteCollector.setLicense(key)",
                     "voteCollector.getDeviceStatus()",

@@ -309,9 +309,9 @@ namespace VoteCollector.Devices
 
         private void rf419_BaseIDReceived(object sender, RF419EventArgs e)
         {
-            // Events for other ports are ignored. Broadcasting starts only while the base is not
-            // yet prepared for voting.
-            if (baseConfig.ID == e.Port)
+            // Events for other ports, or while no base is connected, are ignored. Broadcasting
+            // starts only while the base is not yet prepared for voting.
+            if (baseConfig?.ID == e.Port)
             {
                 baseConfig.Channel = e.Value;
                 if (!ReadyToVote)
@@ -332,8 +332,9 @@ namespace VoteCollector.Devices
 
         private void rf419_KeypadDataReceived(object sender, KeypadDataReceivedEventArgs e)
         {
-            // Keypad data from any port other than the configured base is dropped.
-            if (e.TransponderID != baseConfig.ID)
+            // Keypad data from any port other than the configured base, or while no base is
+            // connected, is dropped.
+            if (e.TransponderID != baseConfig?.ID)
             {
                 log.Error("Keypad data received from invalid port " + e.TransponderID);
                 return;

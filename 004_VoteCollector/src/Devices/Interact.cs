@@ -56,6 +56,8 @@ namespace VoteCollector.Devices
 		private Dictionary<int, SortedSet<int>> namedBallots;
 		// Searching state
 		private bool searching;
+		// Connecting cancelled by Disconnect
+		private bool canceled;
 		// Event raised when bases are all online or time out
 		private AutoResetEvent baseOnLineEvent;
 		// Event raised when base configuration has been completed
@@ -128,6 +130,7 @@ namespace VoteCollector.Devices
 				// Null marks "connecting" until the background thread settles it to true or false;
 				// the base event handler uses this to tell first discovery from a reconnect.
 				IsConnected = null;
+				canceled = false;
 
 				if (string.IsNullOrEmpty(hosts))
 				{
@@ -166,6 +169,7 @@ namespace VoteCollector.Devices
 			if (IsConnected != false)
 			{
 				// Cancel device search or readout.
+				canceled = true;
 				baseOnLineEvent.Set();
 				// Both waits are released so a pending search or configuration in Connecting gives
 				// up at once instead of running out its timeout.
@@ -441,11 +445,12 @@ namespace VoteCollector.Devices
 			log.Debug("Connecting to Interact bases " + baseIDs + " " + baseIP);
 			baseConnection.BaseIP = baseIP;
 			baseConnection.Open(connMode, baseIDs);
-			// Set by the BaseConfig reply of the last base added; 24 s is allowed for every base
-			// to report.
-			if (!baseConfigEvent.WaitOne(24000))
+			// Set by the BaseConfig reply of the last base added, or by Disconnect to cancel; 24 s
+			// is allowed for every base to report.
+			if (!baseConfigEvent.WaitOne(24000) || canceled)
 			{
 				baseConnection.Close();
+				bases.Clear();
 				IsConnected = false;
 				log.Warn("Unable to connect to Interact bases " + baseIDs + ". Bases have been removed.");
 				return;

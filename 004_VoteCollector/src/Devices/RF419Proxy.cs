@@ -219,7 +219,9 @@ namespace VoteCollector.Devices
 
 			// The native signature takes the maximum ID before the minimum ID. The trailing zeros
 			// fill Is_Dynamic, CableType and TcpPort.
-			bool rc = Connect(port, keypadHigh, keypadLow, Marshal.StringToHGlobalAnsi(serialNumber), 0, 0, 0) == 1;
+			IntPtr ptrSerial = Marshal.StringToHGlobalAnsi(serialNumber);
+			bool rc = Connect(port, keypadHigh, keypadLow, ptrSerial, 0, 0, 0) == 1;
+			Marshal.FreeHGlobal(ptrSerial);
 
 			if (rc)
 			{
@@ -368,7 +370,9 @@ namespace VoteCollector.Devices
 
 		public bool SendMessage(byte port, int keypadID, string message)
 		{
-			bool rc = AddAMsg((byte)(port), (byte)(3), (byte)(0), (byte)(0), (byte)(0), keypadID, Marshal.StringToHGlobalAnsi(message)) == 1;
+			IntPtr ptrMessage = Marshal.StringToHGlobalAnsi(message);
+			bool rc = AddAMsg((byte)(port), (byte)(3), (byte)(0), (byte)(0), (byte)(0), keypadID, ptrMessage) == 1;
+			Marshal.FreeHGlobal(ptrMessage);
 
 			if (rc)
 			{
@@ -494,6 +498,11 @@ namespace VoteCollector.Devices
 			// The seven trailing zeros fill ReceiveMode, FirstId, LastId, KeyPadId, SnU, SnH and
 			// SnL.
 			bool rc = PreSetString(port, PrompPtrs[ 0], PrompPtrs[ 1], PrompPtrs[ 2], PrompPtrs[ 3], PrompPtrs[ 4], PrompPtrs[ 5], PrompPtrs[ 6], PrompPtrs[ 7], PrompPtrs[ 8], PrompPtrs[ 9], PrompPtrs[10], PrompPtrs[11], PrompPtrs[12], PrompPtrs[13], PrompPtrs[14], PrompPtrs[15], PrompPtrs[16], PrompPtrs[17], PrompPtrs[18], PrompPtrs[19], PrompPtrs[20], PrompPtrs[21], PrompPtrs[22], PrompPtrs[23], 0, 0, 0, 0, 0, 0, 0) == 1;
+
+			for (int i = 0; i < prompts.Length; i++)
+			{
+				Marshal.FreeHGlobal(PrompPtrs[i]);
+			}
 
 			if (rc)
 			{

@@ -157,7 +157,8 @@ namespace VoteCollector.Devices
                     if (transponders.Count(t => t.Device.BaseChannel == device.BaseChannel) > 0)
                     {
                         log.Error(string.Format("Exclude base {0}. Channel {1} is already used.", device.BaseName, device.BaseChannel));
-                        break;
+                        device.Disconnect();
+                        continue;
                     }
 
                     var t = new Transponder(device, this);
@@ -171,6 +172,8 @@ namespace VoteCollector.Devices
                     catch (Exception e)
                     {
                         log.Error("Failed to configure transponder. " + e.Message);
+                        t.Dispose();
+                        device.Disconnect();
                         continue;
                     }
                     device.ExceptionsEnabled = false;
@@ -220,7 +223,7 @@ namespace VoteCollector.Devices
 
         public override bool Authenticate(string id)
         {
-            return string.IsNullOrEmpty(id) || !transponders.Exists(t => t.Serial != id);
+            return string.IsNullOrEmpty(id) || transponders.Exists(t => t.Serial == id);
         }
 
         // int[] keypadRange - transponderID * 1000 + firstKeypad, transponderID * 1000 + lastKeypad
@@ -493,6 +496,7 @@ namespace VoteCollector.Devices
 
             public void Dispose()
             {
+                timer.Stop();
                 Device.OnMessageAck -= Device_OnMessageAck;
                 Device.OnKeypadMsgTimeout -= Device_OnKeypadMsgTimeout;
                 Device.OnError -= Device_OnError;
@@ -679,7 +683,7 @@ namespace VoteCollector.Devices
                     // excludes this base from StartVoting, StopVoting and message sending.
                     if (usbLost || data.Contains("connection was forcibly closed"))
                     {
-                        LostConnection = true;
+                        if (!LostConnection) LostConnection = true;
                         Device.Disconnect();
                         log.Info("Disconnected from base " + baseSerial);
                     }

@@ -135,10 +135,13 @@ namespace VoteCollector.Voting
         Clear();
 
       votingStartTime = DateTime.Now;
+      votingStopTime = default(DateTime);
       this.canReviseVote = canReviseVote;
 
       // A DispatcherTimer ticks on the dispatcher thread, so Start must be called from a thread
       // with a running dispatcher. Every 2 seconds the new votes are posted as a batch.
+      if (postTimer != null)
+        postTimer.Stop();
       postTimer = new DispatcherTimer(DispatcherPriority.Normal);
       postTimer.Interval = new TimeSpan(0, 0, 0, 2);
       postTimer.Tick += postTimer_Tick;
@@ -259,15 +262,17 @@ namespace VoteCollector.Voting
           string text = string.Empty;
           try
           {
-            text = JsonConvert.DeserializeObject<Dictionary<string, object>>(response.Content)["data"] as string;
+            object data;
+            JsonConvert.DeserializeObject<Dictionary<string, object>>(response.Content).TryGetValue("data", out data);
+            text = data as string;
           }
-          catch (JsonSerializationException)
+          catch (JsonException)
           {
             try
             {
               text = JsonConvert.DeserializeObject<string>(response.Content);
             }
-            catch (JsonSerializationException)
+            catch (JsonException)
             {
               text = response.Content;
             }
