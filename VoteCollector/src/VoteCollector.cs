@@ -78,8 +78,7 @@ namespace VoteCollector
 		{
 			get
 			{
-				bool? isConnected = votingDevice.IsConnected;
-				return isConnected.GetValueOrDefault() && isConnected != null;
+				return votingDevice.IsConnected == true;
 			}
 		}
 
@@ -87,8 +86,7 @@ namespace VoteCollector
 		{
 			get
 			{
-				bool? isVoting = votingDevice.IsVoting;
-				return isVoting.GetValueOrDefault() && isVoting != null;
+				return votingDevice.IsVoting == true;
 			}
 		}
 
@@ -318,14 +316,14 @@ namespace VoteCollector
 			votingDevice = new ReplyPlus(Power, Band, KeypadMenu, PowerKeyDisabled, Backlight);
 			votingDevice.ConnectionStatusChanged += new EventHandler<ActiveEventArgs>(votingDevice_ConnectionStatusChanged);
 			bool? result = votingDevice.Connect(null);
-			if (result.GetValueOrDefault() && result != null)
+			if (result == true)
 				return votingDevice.Name;
 
 			votingDevice.Close();
 			votingDevice = new Engage(rf419Proxy, Language, SubmitKey, Messaging, Backlight);
 			votingDevice.ConnectionStatusChanged += new EventHandler<ActiveEventArgs>(votingDevice_ConnectionStatusChanged);
 			result = votingDevice.Connect(null);
-			if (result.GetValueOrDefault() && result != null)
+			if (result == true)
 				return votingDevice.Name;
 
 			votingDevice.Close();
@@ -371,7 +369,7 @@ namespace VoteCollector
 
 		public void Disconnect()
 		{
-			if (votingDevice.IsConnected.GetValueOrDefault() && votingDevice.IsConnected != null)
+			if (votingDevice.IsConnected == true)
 			{
 				StopVoting();
 				votingDevice.Disconnect();
@@ -382,7 +380,7 @@ namespace VoteCollector
 		{
 			string status = string.Format("Device: {0}. Status: {1}. Secret Key: {2}",
 				votingDevice.Name,
-				(votingDevice.IsConnected.GetValueOrDefault() && votingDevice.IsConnected != null ? "Connected" : "Disconnected"),
+				(votingDevice.IsConnected == true ? "Connected" : "Disconnected"),
 				string.IsNullOrEmpty(SecretKey) ? "No" : "Yes");
 
 			log.Info("Returning device status: " + status);
@@ -400,7 +398,7 @@ namespace VoteCollector
 
 			log.Debug("Prepare voting: " + mode + ", " + minKeypad + ", " + maxKeypad + ", " + String.Join<int>(",", keypads));
 
-			if (votingDevice.IsConnected == null || votingDevice.IsConnected.GetValueOrDefault() == false)
+			if (votingDevice.IsConnected != true)
 			{
 				log.Warn("Failed to prepare voting. No voting device connected.");
 				return -6;
@@ -412,7 +410,7 @@ namespace VoteCollector
 				return -9;
 			}
 
-			if (votingDevice.IsVoting == null || votingDevice.IsVoting.GetValueOrDefault() == true)
+			if (votingDevice.IsVoting != false)
 			{
 				log.Warn("Failed to prepare voting. Voting is active.");
 				return -8;
@@ -490,7 +488,7 @@ namespace VoteCollector
 			if (!IsVoting)
 			{
 				bool? result = votingDevice.StartVoting(Revisable);
-				if (result.GetValueOrDefault() == false && result != null)
+				if (result == false)
 				{
 					log.Error("Failed to start voting. Voting device not ready.");
 					return -8;
@@ -526,7 +524,7 @@ namespace VoteCollector
 		{
 			log.Debug("Send message '" + text + "' to " + String.Join<int>(",", keypads));
 
-			if (votingDevice.IsConnected == null || votingDevice.IsConnected.GetValueOrDefault() == false)
+			if (votingDevice.IsConnected != true)
 			{
 				log.Warn("Failed to send message. No voting device connected.");
 				return -6;
@@ -581,7 +579,7 @@ namespace VoteCollector
 
 		public void ClearVotingResult()
 		{
-			if (votingDevice.IsVoting.GetValueOrDefault() == false && votingDevice.IsVoting != null)
+			if (votingDevice.IsVoting == false)
 			{
 				votingApp.Clear();
 				log.Info("Deleted voting result.");
@@ -619,14 +617,14 @@ namespace VoteCollector
 			if (ConnectionStatusChanged != null)
 				ConnectionStatusChanged(this, e);
 
-			if (e.IsActive.GetValueOrDefault() && e.IsActive != null)
+			if (e.IsActive == true)
 			{
 				votingDevice.VotingStatusChanged += new EventHandler<ActiveEventArgs>(votingDevice_VotingStatusChanged);
 				votingDevice.LostConnectionChanged += new EventHandler<LostConnectionEventArgs>(votingDevice_LostConnectionChanged);
 				votingDevice.KeypadDataReceived += new EventHandler<KeypadDataReceivedEventArgs>(votingDevice_KeypadDataReceived);
 			}
 
-			if (e.IsActive.GetValueOrDefault() == false && e.IsActive != null)
+			if (e.IsActive == false)
 			{
 				votingDevice.VotingStatusChanged -= new EventHandler<ActiveEventArgs>(votingDevice_VotingStatusChanged);
 				votingDevice.LostConnectionChanged -= new EventHandler<LostConnectionEventArgs>(votingDevice_LostConnectionChanged);
@@ -636,7 +634,7 @@ namespace VoteCollector
 			if (autoConnecting)
 			{
 				autoConnecting = false;
-				if (e.IsActive.GetValueOrDefault() == false && e.IsActive != null)
+				if (e.IsActive == false)
 				{
 					UseDefaultDevice(true);
 				}
