@@ -262,7 +262,7 @@ namespace VoteCollector.Devices
 		{
 			// ReturnSn, ReturnBat and ReturnTime are set so that vote records carry the serial,
 			// battery and time fields that WndProc slices out.
-			bool rc = Start_SingleDigit(port, false, notRevisable, true, true, true, true, true, submitKey, keyRange, true, false, messaging, (byte)(0)) == 1;
+			bool rc = Start_SingleDigit(port, false, notRevisable, true, true, true, true, true, submitKey, keyRange, true, false, messaging, 0) == 1;
 
 			if (rc)
 			{
@@ -286,7 +286,7 @@ namespace VoteCollector.Devices
 		public bool StartMultiDigit(byte port, byte keyRange, bool notRevisable, bool messaging)
 		{
 			// Entries are limited to 1 to 3 digits (MinLen 1, MaxLen 3).
-			bool rc = Start_MultiDigit(port, false, notRevisable, true, true, true, true, true, false, keyRange, true, (byte)(1), (byte)(3), false, messaging, (byte)(0)) == 1;
+			bool rc = Start_MultiDigit(port, false, notRevisable, true, true, true, true, true, false, keyRange, true, 1, 3, false, messaging, 0) == 1;
 
 			if (rc)
 			{
@@ -307,7 +307,7 @@ namespace VoteCollector.Devices
 
 		public bool StartYNA(byte port, bool notRevisable, bool submitKey, bool abstainEnabled, bool messaging)
 		{
-			bool rc = Start_YNA(port, false, notRevisable, true, true, true, true, true, submitKey, abstainEnabled, false, messaging, false, (byte)(0)) == 1;
+			bool rc = Start_YNA(port, false, notRevisable, true, true, true, true, true, submitKey, abstainEnabled, false, messaging, false, 0) == 1;
 
 			if (rc)
 			{
@@ -349,7 +349,7 @@ namespace VoteCollector.Devices
 
 		public bool StartSpeakerList(byte port, bool messaging)
 		{
-			bool rc = Start_SpeakersList(port, false, true, true, true, true, messaging, (byte)(0)) == 1;
+			bool rc = Start_SpeakersList(port, false, true, true, true, true, messaging, 0) == 1;
 
 			if (rc)
 			{
@@ -371,7 +371,7 @@ namespace VoteCollector.Devices
 		public bool SendMessage(byte port, int keypadID, string message)
 		{
 			IntPtr ptrMessage = Marshal.StringToHGlobalAnsi(message);
-			bool rc = AddAMsg((byte)(port), (byte)(3), (byte)(0), (byte)(0), (byte)(0), keypadID, ptrMessage) == 1;
+			bool rc = AddAMsg(port, 3, 0, 0, 0, keypadID, ptrMessage) == 1;
 			Marshal.FreeHGlobal(ptrMessage);
 
 			if (rc)
@@ -406,7 +406,7 @@ namespace VoteCollector.Devices
 		{
 			// This call passes 2 as the keypad display mode and turns off every display and return
 			// flag. Only canPowerOff is taken from the caller.
-			bool rc = Stop_Receiver((byte)(port), (byte)(2), false, false, false, false, false, false, canPowerOff) == 1;
+			bool rc = Stop_Receiver(port, 2, false, false, false, false, false, false, canPowerOff) == 1;
 
 			if (rc)
 			{
