@@ -360,9 +360,8 @@ namespace VoteCollector.Devices
             }
             else
             {
-                foreach (var e in keypads)
+                foreach (var kp in keypads)
                 { 
-                    var kp = e;
                     var t = transponders.Find(item => item.Device.BaseChannel == kp / 1000);
                     if (t != null)
                     {

@@ -37,7 +37,7 @@ namespace VoteCollector.Voting
             if (args.Length >= 2)
             {
                 this.restUrl = args[1];
-                var restClient = new RestSharp.RestClient(restUrl);
+                new RestSharp.RestClient(restUrl);
             }
             Options = int.Parse(args[0]);
 			// Options is the maximum number of digits that ReceiveVote accepts.
@@ -52,7 +52,7 @@ namespace VoteCollector.Voting
 
 		public override void Clear()
 		{
-			votingStartTime = votingStopTime = votingStopTime = default(DateTime);
+			votingStartTime = votingStopTime = default(DateTime);
 			votes.Clear();
 			voteLogger.Clear();
 		}

@@ -29,7 +29,7 @@ namespace VoteCollector.Voting
       if (args.Length >= 2)
       {
         restUrl = args[1];
-        var client = new RestClient(restUrl);
+        new RestClient(restUrl);
       }
 
       int seats = 0, candidates = 0;

@@ -37,7 +37,7 @@ namespace VoteCollector.Voting
       restUrl = arg;
       if (restUrl != null)
       {
-        var client = new RestClient(restUrl);
+        new RestClient(restUrl);
       }
       Options = 3;
       authorizedVoters = new SortedSet<int>();
