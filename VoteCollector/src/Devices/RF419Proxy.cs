@@ -488,20 +488,20 @@ namespace VoteCollector.Devices
 
 			// The array has 32 slots, but only the first 24 are filled and passed, one per prompt
 			// string.
-			IntPtr[] PrompPtrs = new IntPtr[32];
+			IntPtr[] ptrPrompts = new IntPtr[32];
 
 			for (int i = 0; i < prompts.Length; i++)
 			{
-				 PrompPtrs[i] = Marshal.StringToHGlobalAnsi(prompts[i]);
+				 ptrPrompts[i] = Marshal.StringToHGlobalAnsi(prompts[i]);
 			}
 
 			// The seven trailing zeros fill ReceiveMode, FirstId, LastId, KeyPadId, SnU, SnH and
 			// SnL.
-			bool rc = PreSetString(port, PrompPtrs[ 0], PrompPtrs[ 1], PrompPtrs[ 2], PrompPtrs[ 3], PrompPtrs[ 4], PrompPtrs[ 5], PrompPtrs[ 6], PrompPtrs[ 7], PrompPtrs[ 8], PrompPtrs[ 9], PrompPtrs[10], PrompPtrs[11], PrompPtrs[12], PrompPtrs[13], PrompPtrs[14], PrompPtrs[15], PrompPtrs[16], PrompPtrs[17], PrompPtrs[18], PrompPtrs[19], PrompPtrs[20], PrompPtrs[21], PrompPtrs[22], PrompPtrs[23], 0, 0, 0, 0, 0, 0, 0) == 1;
+			bool rc = PreSetString(port, ptrPrompts[ 0], ptrPrompts[ 1], ptrPrompts[ 2], ptrPrompts[ 3], ptrPrompts[ 4], ptrPrompts[ 5], ptrPrompts[ 6], ptrPrompts[ 7], ptrPrompts[ 8], ptrPrompts[ 9], ptrPrompts[10], ptrPrompts[11], ptrPrompts[12], ptrPrompts[13], ptrPrompts[14], ptrPrompts[15], ptrPrompts[16], ptrPrompts[17], ptrPrompts[18], ptrPrompts[19], ptrPrompts[20], ptrPrompts[21], ptrPrompts[22], ptrPrompts[23], 0, 0, 0, 0, 0, 0, 0) == 1;
 
 			for (int i = 0; i < prompts.Length; i++)
 			{
-				Marshal.FreeHGlobal(PrompPtrs[i]);
+				Marshal.FreeHGlobal(ptrPrompts[i]);
 			}
 
 			if (rc)

@@ -86,9 +86,9 @@ namespace VoteCollector.Devices
 
             if (useUSB)
             {
-                var n = replyPlusDefaultDevice.GetAvailableBases();
-                log.Info("Searched for bases on USB: " + n);
-                addr = n.Split(',');
+                var availableBases = replyPlusDefaultDevice.GetAvailableBases();
+                log.Info("Searched for bases on USB: " + availableBases);
+                addr = availableBases.Split(',');
                 // When no base is found, the USB search returns an error text in place of a list,
                 // so its first item is checked against the known messages.
                 if (string.Compare(addr[0], "no device found", ignoreCase: true) == 0 || string.Compare(addr[0], "request for base settings failed!", ignoreCase: true) == 0)
@@ -649,10 +649,10 @@ namespace VoteCollector.Devices
                 // Timeout returns the text still owed to the keypad, or null. Resending adds the
                 // text to the cache again, so it keeps going out until it is acknowledged or the
                 // cache stops returning it.
-                string m = owner.msgCache.Timeout(key, serialNumber);
-                if (m != null)
+                string text = owner.msgCache.Timeout(key, serialNumber);
+                if (text != null)
                 {
-                    SendMessage(keypadID, m);
+                    SendMessage(keypadID, text);
                 }
             }
 
@@ -710,31 +710,31 @@ namespace VoteCollector.Devices
                 // delay, not the throughput.
                 while (Device.NumberOfKeypadVotes > 0)
                 {
-                    string r = Device.GetNextKeypadVote();
+                    string vote = Device.GetNextKeypadVote();
                     //34400900741|1007|95950|00|59|6|
-                    log.Debug("Received vote " + r + " on " + Device.BaseSerial);
+                    log.Debug("Received vote " + vote + " on " + Device.BaseSerial);
                     log.Debug("Keypad list count: " + Device.KeypadListCount);
                     // Fields are serial|keypad ID|timestamp|version|battery|value. A short or
                     // non-numeric line throws and is only logged, so the loop goes on to the next
                     // vote.
-                    string[] fields = r.Split('|');
+                    string[] fields = vote.Split('|');
                     try
                     {
                         int timeStamp = int.Parse(fields[2]);
-                        string syncKeypad = fields[5];
+                        string value = fields[5];
                         if(votingMode == ReplyPlusAPIControl.AnswerType.SequenceDigit) {
                             // Shifts the received character so that code 60 ('<') becomes '1', 61
                             // becomes '2', and so on. char.Parse throws unless the field is
                             // exactly one character, which lands in the catch below.
-                            syncKeypad = new String((char)(char.Parse(syncKeypad) - 60 + '1'), 1);
+                            value = new String((char)(char.Parse(value) - 60 + '1'), 1);
                             timeStamp = 0; // Sequence digit grading does not use timeStamp data
                         }
                         Device_OnKeypadDataReceived(fields[0], int.Parse(fields[1]),
-                                    timeStamp, fields[3], int.Parse(fields[4]), syncKeypad);
+                                    timeStamp, fields[3], int.Parse(fields[4]), value);
                     }
                     catch (Exception ex)
                     {
-                        log.Error("Received invalid vote '" + r + "'. " + ex.Message);
+                        log.Error("Received invalid vote '" + vote + "'. " + ex.Message);
                     }
                 }
             }
